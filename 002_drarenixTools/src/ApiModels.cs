@@ -122,3 +122,93 @@ public sealed class ErrorResponse
     [JsonPropertyName("error")]
     public string Error { get; set; } = "";
 }
+
+public sealed class ChangelogItem
+{
+    [JsonPropertyName("versions")]
+    public VersionInfo[] Versions { get; set; } = [];
+}
+
+public sealed class VersionInfo
+{
+    [JsonPropertyName("version")]
+    public string Version { get; set; } = "";
+
+    [JsonPropertyName("changelog")]
+    public string Changelog { get; set; } = "";
+}
+
+public sealed class NotificationItem
+{
+    [JsonPropertyName("id")]
+    public int Id { get; set; }
+
+    [JsonPropertyName("text")]
+    public string Text { get; set; } = "";
+
+    [JsonPropertyName("notification_date")]
+    public DateTime NotificationDate { get; set; }
+}
+
+public sealed class MotdResult
+{
+    public string Text { get; set; } = "";
+    public string? Url { get; set; }
+}
+
+public sealed class TelemetryEventRequest
+{
+    [JsonPropertyName("app")]
+    public string App { get; set; } = "";
+
+    [JsonPropertyName("event")]
+    public string Event { get; set; } = "";
+
+    [JsonPropertyName("level")]
+    public string Level { get; set; } = "info";
+
+    [JsonPropertyName("properties")]
+    public Dictionary<string, string> Properties { get; set; } = new();
+
+    [JsonPropertyName("app_version")]
+    public string AppVersion { get; set; } = "";
+
+    [JsonPropertyName("os")]
+    public string Os { get; set; } = "";
+
+    [JsonPropertyName("session_id")]
+    public string SessionId { get; set; } = "";
+}
+
+public sealed class TelemetryExceptionRequest
+{
+    [JsonPropertyName("app")]
+    public string App { get; set; } = "";
+
+    [JsonPropertyName("exception_type")]
+    public string ExceptionType { get; set; } = "";
+
+    [JsonPropertyName("message")]
+    public string Message { get; set; } = "";
+
+    [JsonPropertyName("stack_trace")]
+    public string StackTrace { get; set; } = "";
+
+    [JsonPropertyName("properties")]
+    public Dictionary<string, string> Properties { get; set; } = new();
+
+    [JsonPropertyName("app_version")]
+    public string AppVersion { get; set; } = "";
+
+    [JsonPropertyName("os")]
+    public string Os { get; set; } = "";
+
+    [JsonPropertyName("session_id")]
+    public string SessionId { get; set; } = "";
+}
+
+public sealed class TelemetryAckResponse
+{
+    [JsonPropertyName("received")]
+    public bool Received { get; set; }
+}

@@ -138,7 +138,7 @@ public static class AppControlCenterService
 
         try
         {
-            AppNotificationsResult? result = await AppControlCenterClient.Instance.GetAppNotificationsAsync();
+            AppNotificationResponse? result = await AppControlCenterClient.Instance.GetAppNotificationsAsync();
             AppNotificationItem[] notifications = result?.Notifications ?? Array.Empty<AppNotificationItem>();
             PmTelemetry.Track("norraria.acc.notifications_result", PmTelemetry.Props(
                 ("outcome", "success"), ("notification_count", notifications.Length.ToString())), "info");

@@ -6,8 +6,8 @@ namespace drarenix.Tools;
 public enum LogLevel
 {
     /// <summary>
-    /// The numeric order is what Log compares. Trace starts at 1, so default(LogLevel) is 0, below
-    /// every named level.
+    /// The numeric order is what Log compares, from most to least verbose; None disables output.
+    /// DeepTrace is 0, so default(LogLevel) is DeepTrace, below every other level.
     /// </summary>
-    Trace = 1, Normal, Warn, Error
+    DeepTrace, Trace, Normal, Warn, Error, None
 }

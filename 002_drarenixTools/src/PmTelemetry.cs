@@ -15,11 +15,11 @@ namespace drarenix.Tools;
 internal static class PmTelemetry
 {
     /// <summary>Track a custom telemetry event directly at a call site.</summary>
-    public static void Track(string eventName, IDictionary<string, string>? properties = null, string level = "info")
+    public static void Track(string eventName, IDictionary<string, string>? properties = null, string type = "info")
     {
         // Exceptions are swallowed so telemetry cannot break the calling code; null properties
         // become an empty bag.
-        try { AppControlCenterService.TrackEvent(eventName, properties ?? new Dictionary<string, string>(), level); }
+        try { AppControlCenterService.TrackEvent(eventName, properties ?? new Dictionary<string, string>(), type); }
         catch { }
     }
 

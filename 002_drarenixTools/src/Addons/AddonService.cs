@@ -268,6 +268,62 @@ public static partial class AddonService
     }
 
     /// <summary>
+    /// The online half of the check, run inside _gate. A 401 gets one retry with a newly issued
+    /// install token; no answer (network failure or an empty body) falls back to the offline
+    /// grace; an accepted key is saved as Valid; a key the hub refuses clears the stored account.
+    /// </summary>
+    private static async Task<AddonCheckState> RefreshOnlineAsync(IAddonStore store, AddonAccountState state, DateTime nowUtc)
+    {
+        await InstallTokenProvider.EnsureAsync();
+
+        AddonStatusResult? result;
+        try
+        {
+            try
+            {
+                result = await CallStatusAsync(state.AccountKey);
+            }
+            catch (AddonApiException ex) when (ex.StatusCode == System.Net.HttpStatusCode.Unauthorized)
+            {
+                InstallTokenProvider.Invalidate();
+                await InstallTokenProvider.EnsureAsync();
+                result = await CallStatusAsync(state.AccountKey);
+            }
+        }
+        catch (AddonApiException ex) when (ex.StatusCode is { } status && (int)status >= 400 && (int)status < 500)
+        {
+            Logger.Log($"[Addons] Hub refused the account key ({ex.ErrorCode ?? ((int)status).ToString()}) — clearing stored state.", LogLevel.Normal);
+            await ClearQuietAsync(store);
+            SetState(AddonCheckState.Unactivated);
+            PmTelemetry.Track("norraria.addons.ensure_result",
+                PmTelemetry.Props(("outcome", "refused")),
+                "warning");
+            return CurrentState;
+        }
+        catch (Exception ex)
+        {
+            Logger.Log($"[Addons] Online check failed (network): {ex.Message}", LogLevel.Normal);
+            return FinishOffline(state, nowUtc);
+        }
+
+        if (result == null)
+        {
+            Logger.Log("[Addons] Online check returned no data.", LogLevel.Normal);
+            return FinishOffline(state, nowUtc);
+        }
+
+        ApplyStatus(state, result);
+        await SaveQuietAsync(store, state);
+        SetState(AddonCheckState.Valid);
+        PmTelemetry.Track("norraria.addons.ensure_result",
+            PmTelemetry.Props(
+                ("outcome", "online_valid"),
+                ("addon_count", state.Addons.Count.ToString())),
+            "info");
+        return CurrentState;
+    }
+
+    /// <summary>
     /// Chooses between grace and stale by the age of the last successful refresh.
     /// </summary>
     private static AddonCheckState FinishOffline(AddonAccountState state, DateTime nowUtc)

@@ -34,3 +34,13 @@ public interface IBenchmarkSink
     /// </summary>
     Task WriteAsync(BenchmarkSample sample, BenchmarkSinkContext context, CancellationToken cancellationToken);
 }
+
+/// <summary>
+/// One measured value of a benchmark run.
+/// </summary>
+public sealed record BenchmarkSample(string Name, BenchmarkMetricKind Kind, double Value, string Unit, BenchmarkResult Result = BenchmarkResult.Success);
+
+/// <summary>
+/// The run a sample belongs to.
+/// </summary>
+public sealed record BenchmarkSinkContext(string RunId, DateTime StartedUtc);

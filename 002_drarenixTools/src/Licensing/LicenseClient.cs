@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Net;
 using System.Net.Http;
 using System.Text;
@@ -322,7 +323,7 @@ namespace drarenix.Tools.Licensing
         [JsonPropertyName("email_verification_required")] public bool EmailVerificationRequired { get; set; }
     }
 
-    public sealed record StoreClaimResult(StoreClaimOutcome Outcome, string? LicenseKey);
+    public sealed record StoreClaimResult(StoreClaimOutcome Outcome, string? LicenseKey = null);
 
     public sealed class PurchaseOption
     {
@@ -368,6 +369,72 @@ namespace drarenix.Tools.Licensing
             }
         }
         [JsonIgnore] public string Details => string.IsNullOrWhiteSpace(DisplayDescription) ? string.IsNullOrWhiteSpace(Description) ? ShortDescription : Description : DisplayDescription;
+    }
+
+    public sealed class LicenseStatusResult
+    {
+        [JsonPropertyName("valid")] public bool Valid { get; set; }
+        [JsonPropertyName("reason")] public string? Reason { get; set; }
+        [JsonPropertyName("license_type")] public string LicenseType { get; set; } = "one_time";
+        [JsonPropertyName("plan_id")] public string PlanId { get; set; } = "";
+        [JsonPropertyName("plan_name")] public string PlanName { get; set; } = "";
+        [JsonPropertyName("status")] public string Status { get; set; } = "";
+        [JsonPropertyName("expires_at")] public DateTime? ExpiresAt { get; set; }
+        [JsonPropertyName("billing_next_at")] public DateTime? BillingNextAt { get; set; }
+        [JsonPropertyName("addon_ids")] public string[] AddonIds { get; set; } = Array.Empty<string>();
+        [JsonPropertyName("total_slots")] public int TotalSlots { get; set; }
+        [JsonPropertyName("used_slots")] public int UsedSlots { get; set; }
+        [JsonPropertyName("paddle_subscription_id")] public string PaddleSubscriptionId { get; set; } = "";
+        [JsonPropertyName("paddle_management_available")] public bool PaddleManagementAvailable { get; set; }
+    }
+
+    public sealed class LicensePoolClaimResult
+    {
+        [JsonPropertyName("pool_token")] public string PoolToken { get; set; } = "";
+        [JsonPropertyName("token")] public string Token { get; set; } = "";
+        [JsonPropertyName("license_key")] public string LicenseKey { get; set; } = "";
+        [JsonPropertyName("key")] public string Key { get; set; } = "";
+        [JsonPropertyName("total_slots")] public int TotalSlots { get; set; }
+        [JsonPropertyName("used_slots")] public int UsedSlots { get; set; }
+        [JsonPropertyName("email_verification_required")] public bool EmailVerificationRequired { get; set; }
+    }
+
+    public sealed class GeneratedLicenseKeyResult
+    {
+        [JsonPropertyName("success")] public bool Success { get; set; }
+        [JsonPropertyName("error")] public string? Error { get; set; }
+        [JsonPropertyName("id")] public int Id { get; set; }
+        [JsonPropertyName("license_key")] public string LicenseKey { get; set; } = "";
+        [JsonPropertyName("key")] public string Key { get; set; } = "";
+        [JsonPropertyName("generated_license_key")] public string GeneratedLicenseKey { get; set; } = "";
+        [JsonPropertyName("portable_license_key")] public string PortableLicenseKey { get; set; } = "";
+        [JsonPropertyName("child_license_key")] public string ChildLicenseKey { get; set; } = "";
+        [JsonExtensionData] public Dictionary<string, JsonElement>? ExtensionData { get; set; }
+    }
+
+    public sealed class LicensePortalSessionResult
+    {
+        [JsonPropertyName("url")] public string Url { get; set; } = "";
+    }
+
+    public sealed class DeactivateResult
+    {
+        [JsonPropertyName("success")] public bool Success { get; set; }
+    }
+
+    public sealed class PurchaseOptionsResult
+    {
+        [JsonPropertyName("available")] public bool Available { get; set; }
+        [JsonPropertyName("options")] public PurchaseOption[] Options { get; set; } = Array.Empty<PurchaseOption>();
+        [JsonPropertyName("privacy_url")] public string? PrivacyUrl { get; set; }
+        [JsonPropertyName("terms_url")] public string? TermsUrl { get; set; }
+        [JsonPropertyName("withdrawal_url")] public string? WithdrawalUrl { get; set; }
+    }
+
+    public sealed class PurchaseCheckoutPayload
+    {
+        [JsonPropertyName("app_id")] public int AppId { get; set; }
+        [JsonPropertyName("quantity")] public int Quantity { get; set; }
     }
 
     internal sealed class StripeCheckoutSessionResult

@@ -554,7 +554,7 @@ namespace drarenix.Tools.Licensing
                 var now = Clock.GetUtcNow().UtcDateTime;
                 var decision = LicensePolicy.EvaluateCache(_state, now, RevalidationInterval, ClockSkewTolerance);
 
-                if (decision == CacheDecision.NoLicense)
+                if (decision == CacheDecision.NoState)
                 {
                     SetState(LicenseCheckState.Unlicensed);
                     return State;

@@ -56,7 +56,13 @@ public enum PortableLicensePoolRegistrationOutcome
     Registered,
     EmailVerificationRequired,
     ReissueVerificationRequired,
-    Failed
+    Failed,
+    SlotFull,
+    EmailRequired,
+    AdminHashMismatch,
+    AdminInviteSent,
+    AdminInviteRateLimited,
+    AdminEmailChangedVerificationRequired,
 }
 
 public enum StoreClaimOutcome

@@ -40,18 +40,6 @@ public sealed record PortableLicenseKeyInfo(
     string? PlaintextKey = null,
     string Comment = "");
 
-public enum PortableLicensePoolRegistrationOutcome
-{
-    Registered,
-    SlotFull,
-    EmailRequired,
-    AdminHashMismatch,
-    Failed,
-    AdminInviteSent,
-    AdminInviteRateLimited,
-    AdminEmailChangedVerificationRequired,
-}
-
 public sealed record PortableLicensePoolRegistrationResult(
     PortableLicensePoolRegistrationOutcome Outcome,
     string Message,

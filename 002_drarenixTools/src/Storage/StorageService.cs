@@ -6,14 +6,6 @@ using drarenix.Tools.Sync;
 
 namespace drarenix.Tools.Storage;
 
-public enum StorageAuthOutcome
-{
-    Success,
-    VerificationRequired,
-    InvalidCredentials,
-    Failed
-}
-
 public static class StorageService
 {
     /// <summary>

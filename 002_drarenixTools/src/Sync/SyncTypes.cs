@@ -22,3 +22,15 @@ public interface ISyncKeyStore
     /// </summary>
     Task<IReadOnlyList<string>> ListKnownGroupIdsAsync();
 }
+
+public sealed record PairingCompletionResult(bool Success, string? DeviceId = null, string? ErrorMessage = null);
+
+public sealed record SyncChange(long Seq, byte[] Payload, string ContentType, DateTime CreatedAt);
+
+/// <summary>
+/// CredentialsInvalid is set when the server rejected this device's token.
+/// </summary>
+public sealed record SyncPollResult(IReadOnlyList<SyncChange> Changes, bool ResyncRequired)
+{
+    public bool CredentialsInvalid { get; init; }
+}
