@@ -21,7 +21,7 @@ public static class DirectoryFunctions
         }
 
         DirectoryInfo di = new(path);
-        return di.EnumerateFiles("*.*", CreateEnumerationOptions(recursive));
+        return di.EnumerateFiles("*", CreateEnumerationOptions(recursive));
     }
 
     public static List<FileInfo> GetAllAccessibleFiles(string rootPath, List<FileInfo>? alreadyFound = null,
