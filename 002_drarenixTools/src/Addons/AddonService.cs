@@ -2,6 +2,8 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("drarenix.Tools.Tests")]
+
 namespace drarenix.Tools.Addons;
 
 // Pure cache and grace decisions kept apart from AddonService's I/O so they
@@ -185,6 +187,48 @@ public static partial class AddonService
 
     public static AddonEntitlement? GetEntitlement(string addonKey)
         => FindEntitlement(addonKey);
+
+    /// <summary>Spends from a consumable add-on's balance with a new idempotency key per call and
+    /// keeps the balance the hub reports in the state.</summary>
+    public static async Task<AddonSpendOutcome> SpendAsync(string addonKey, int amount, string reason = "")
+    {
+        RequireConfigured();
+        await InstallTokenProvider.EnsureAsync();
+        await _gate.WaitAsync();
+        try
+        {
+            await EnsureLoadedAsync();
+            if (_state == null) return AddonSpendOutcome.Failed;
+            try
+            {
+                var result = await CallSpendAsync(_state.AccountKey, addonKey, amount, Guid.NewGuid().ToString("N"), reason);
+                if (result == null) return AddonSpendOutcome.Failed;
+                if (result.Success || result.Error == "insufficient_balance") UpdateSingleBalance(addonKey, result.Balance);
+                return result.Success ? AddonSpendOutcome.Spent : SpendOutcomeFor(result.Error);
+            }
+            catch (AddonApiException ex) when (ex.ErrorCode != null)
+            {
+                if (ex.Balance is int balance) UpdateSingleBalance(addonKey, balance);
+                return SpendOutcomeFor(ex.ErrorCode);
+            }
+            catch (Exception ex)
+            {
+                Logger.Log($"[Addons] SpendAsync failed: {ex.Message}", LogLevel.Normal);
+                return AddonSpendOutcome.Failed;
+            }
+        }
+        finally
+        {
+            _gate.Release();
+        }
+    }
+
+    private static AddonSpendOutcome SpendOutcomeFor(string? errorCode) => errorCode switch
+    {
+        "insufficient_balance" => AddonSpendOutcome.InsufficientBalance,
+        "not_consumable" => AddonSpendOutcome.NotConsumable,
+        _ => AddonSpendOutcome.Failed
+    };
 
     public static Task<AddonCheckState> EnsureValidAsync(bool forceOnline = false)
     {
