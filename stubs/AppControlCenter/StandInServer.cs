@@ -21,6 +21,8 @@ public sealed class StandInServer : IAsyncDisposable
     public SyncPart Sync { get; }
     public AddonPart Addons { get; }
     public LicensingPart Licensing { get; } = new();
+    /// <summary>While true every request is dropped unanswered, as by a server that is down.</summary>
+    public bool Down { get; set; }
 
     private StandInServer(WebApplication app, string apiKey)
     {
@@ -34,6 +36,11 @@ public sealed class StandInServer : IAsyncDisposable
         var api = app.MapGroup(Prefix);
         api.AddEndpointFilter(async (context, next) =>
         {
+            if (Down)
+            {
+                context.HttpContext.Abort();
+                return Results.Empty;
+            }
             string? key = context.HttpContext.Request.Headers["X-ACC-Key"];
             if (key != ApiKey)
                 return Json.Error(403, "invalid_api_key");
