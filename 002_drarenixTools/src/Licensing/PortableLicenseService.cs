@@ -651,7 +651,7 @@ public static class PortableLicenseService
         // reloaded.
         if (_loaded) return;
         // Without a store, state lives only in memory and each SaveAsync does nothing.
-        _state = Store is null ? new PortableLicenseState() : await Store.LoadAsync();
+        _state = Store is null ? new PortableLicenseState() : await Store.LoadAsync() ?? new PortableLicenseState();
         _loaded = true;
     }
 
