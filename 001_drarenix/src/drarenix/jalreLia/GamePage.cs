@@ -82,7 +82,7 @@ public partial class GamePage : ContentPage
         {
             if (addLocalHighScore)
             {
-                await GameManager.AddScoreAsync(forceGlobalSubmit: true);
+                await GameManager.AddScoreAsync(submitGlobalScore: true);
             }
             else
             {

@@ -6,7 +6,7 @@ namespace drarenix.jalreLia
     /// </summary>
     public class HighScoreRow
     {
-        public HighScoreRow(string name, int score, string source, string localKey, int position = 0)
+        public HighScoreRow(string name, int score, string source, string localKey = null, int position = 0)
         {
             // Blank or whitespace names show as "?" so every real row has visible text.
             Name = string.IsNullOrWhiteSpace(name) ? "?" : name;

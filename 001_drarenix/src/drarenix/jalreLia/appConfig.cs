@@ -26,12 +26,4 @@ namespace drarenix.jalreLia
         English,
         German
     }
-
-    // choose color theme:
-    public enum AppThemes
-    {
-        Default,
-        Dark,
-        Light
-    }
 }
