@@ -2,8 +2,6 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 
-[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("drarenix.Tools.Tests")]
-
 namespace drarenix.Tools.Addons;
 
 // Pure cache and grace decisions kept apart from AddonService's I/O so they
