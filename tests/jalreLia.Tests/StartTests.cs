@@ -12,7 +12,7 @@ public class StartTests
         Assert.Same(Game.Window, Application.Current!.Windows.Single());
         Assert.IsType<MainPage>(Game.Shell.CurrentPage);
         Assert.Equal(
-            ["jalreLia", "[Size: 8x8]  [Colors: 4]", "Highscores", "No highscores yet", "[Start]  [Settings]"],
+            ["jalreLia", "[Size: 8x8]  [Colors: 4]", "Highscores", "No highscores yet", "[Buy ad-free version]", "[Start]  [Settings]"],
             Game.StartScreen);
     }
 

@@ -93,7 +93,7 @@ namespace drarenix.jalreLia
 
         private async Task RefreshAdFreePurchaseAsync()
         {
-            button_Copy3.IsVisible = false;
+            button_Copy3.IsVisible = !await StoreTools.IsAdFreePurchasedAsync();
         }
 
         private async void button_Copy_Click(object sender, EventArgs e)
