@@ -104,6 +104,7 @@ namespace drarenix.jalreLia
             // A removal still running from the previous board would otherwise keep blocking taps
             // on this board.
             _isRemovingBubbles = false;
+            MyScore = 0;
         }
 
 
@@ -154,9 +155,8 @@ namespace drarenix.jalreLia
                         if (sce.Difficult == Difficult)
                         {
                             counter++;
-                            // counter is checked after being incremented, so only the first nine
-                            // stored entries for this difficulty can trigger the highlight.
-                            if (sce.Score < MyScore && counter < 10)
+                            // Only the stored top ten for this difficulty can trigger the highlight.
+                            if (sce.Score < MyScore && counter <= 10)
                                 highlight = true;
                         }
                     }

@@ -166,6 +166,7 @@ public partial class GamePage : ContentPage
                 Current.ShowVideoAd();
             }
         }
+        Update();
     }
 
     private void button_Click(object sender, EventArgs e)
