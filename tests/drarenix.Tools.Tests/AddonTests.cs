@@ -197,11 +197,4 @@ public sealed class AddonTests : IDisposable
         public Task SaveAsync(AddonAccountState state) { State = state; return Task.CompletedTask; }
         public Task ClearAsync() { State = null; return Task.CompletedTask; }
     }
-
-    private sealed class ManualClock : TimeProvider
-    {
-        private DateTimeOffset _now = new(2025, 6, 1, 12, 0, 0, TimeSpan.Zero);
-        public override DateTimeOffset GetUtcNow() => _now;
-        public void Advance(TimeSpan by) => _now += by;
-    }
 }

@@ -255,13 +255,6 @@ public sealed class LicenseServiceTests : IDisposable
         Assert.Equal(LicenseActivationOutcome.Failed, await LicenseService.ActivateAsync("KEY-1"));
         Assert.Null(_store.State);
     }
-
-    private sealed class ManualClock : TimeProvider
-    {
-        private DateTimeOffset _now = new(2025, 6, 1, 12, 0, 0, TimeSpan.Zero);
-        public override DateTimeOffset GetUtcNow() => _now;
-        public void Advance(TimeSpan by) => _now += by;
-    }
 }
 
 /// <summary>The caller's licence store, in memory.</summary>

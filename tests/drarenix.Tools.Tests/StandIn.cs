@@ -45,3 +45,11 @@ public sealed class MemoryInstallTokenStore : IInstallTokenStore
     public Task SaveAsync(string token) { Token = token; return Task.CompletedTask; }
     public Task ClearAsync() { Token = null; return Task.CompletedTask; }
 }
+
+/// <summary>A clock the grace and cache tests move by hand.</summary>
+internal sealed class ManualClock : TimeProvider
+{
+    private DateTimeOffset _now = new(2025, 6, 1, 12, 0, 0, TimeSpan.Zero);
+    public override DateTimeOffset GetUtcNow() => _now;
+    public void Advance(TimeSpan by) => _now += by;
+}
