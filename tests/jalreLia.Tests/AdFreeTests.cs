@@ -3,7 +3,7 @@ using Windows.Services.Store;
 
 namespace jalreLia.Tests;
 
-public class AdFreeTests
+public class AdFreeTests : GameTest
 {
     [Fact]
     public async Task Buy_button_goes_to_the_store_stand_in_and_ends_unpaid_with_its_message()

@@ -2,7 +2,7 @@ using drarenix.jalreLia;
 
 namespace jalreLia.Tests;
 
-public class DeleteUserTests
+public class DeleteUserTests : GameTest
 {
     static string? DeleteCode(string email) => Game.Server.Outbox.All
         .LastOrDefault(mail => mail.To == email && mail.Purpose == "player-name-delete")?.Code;

@@ -37,7 +37,7 @@ public class GameEndTests : GameTest
 
         // 1+2+..+64 and the bonus of the board, 4*100 + 8 + 8.
         Assert.Equal("416 2496|Tester~", CompressionLib.DecompressString(AppDataStore.GetString("HIGHSCORES", "")));
-        Assert.Equal(["1.  Tester  2496"], Player.ScoreRows(page));
+        await Player.Until(() => Player.ScoreRows(page).SequenceEqual(["1.  Tester  2496"]));
         var name = page.GetVisualTreeDescendants().OfType<Label>().Single(label => label.Text == "Tester");
         Assert.Equal((Color)Application.Current!.Resources["LastScoreBrush"], name.TextColor);
 
@@ -77,7 +77,7 @@ public class GameEndTests : GameTest
         Assert.Equal(
             ["416 130|Top", "416 120|Top", "416 110|Top", "416 100|Top", "416 90|Top", "416 80|Top", "416 70|Top", "416 60|Top", "416 50|Top", "416 36|Tester", "416 30|Low"],
             ScoreEntry.HighScores.Select(entry => entry.GetString()));
-        Assert.Equal("10.  Tester  36", Player.ScoreRows(page).Last());
+        await Player.Until(() => Player.ScoreRows(page).LastOrDefault() == "10.  Tester  36");
     }
 
     [Fact]

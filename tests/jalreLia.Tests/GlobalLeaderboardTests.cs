@@ -47,7 +47,7 @@ static class Identity
     }
 }
 
-public class GlobalLeaderboardTests
+public class GlobalLeaderboardTests : GameTest
 {
     static LeaderboardClient OtherDevices => new(Game.Server.BaseUrl, Game.ApiKey);
 

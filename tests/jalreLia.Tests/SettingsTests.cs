@@ -2,7 +2,7 @@ using drarenix.jalreLia;
 
 namespace jalreLia.Tests;
 
-public class SettingsTests
+public class SettingsTests : GameTest
 {
     [Fact]
     public async Task Settings_page_stores_theme_name_e_mail_retro_look_and_hints_and_its_back_button_returns_to_the_main_page()

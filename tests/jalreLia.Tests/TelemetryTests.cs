@@ -3,7 +3,7 @@ using drarenix.jalreLia;
 
 namespace jalreLia.Tests;
 
-public class TelemetryTests
+public class TelemetryTests : GameTest
 {
     static async Task<TelemetryPart.Received> ArrivedAsync(int after, string name)
     {
