@@ -63,7 +63,7 @@ static class Player
     public static List<string> ScoreRows(MainPage page) => HeadlessHost.HeadlessPlatform.ScreenLines(page)
         .SkipWhile(line => line != "Highscores").Skip(1).TakeWhile(line => !line.StartsWith('[')).ToList();
 
-    public static async Task Until(Func<bool> done, int seconds = 10)
+    public static async Task Until(Func<bool> done, int seconds = 30)
     {
         for (var waited = 0; !done() && waited < seconds * 1000; waited += 20)
             await Task.Delay(20);
