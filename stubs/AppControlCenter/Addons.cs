@@ -1,6 +1,5 @@
 // Stand-in for the backend's add-on billing service (see StandInServer). It answers unpaid: account keys exist, and
 // add-ons are active or hold a balance, only when a test's own in-process call (CreateAccount, Grant, GrantBalance) says so.
-using System.Security.Cryptography;
 using System.Text.Json.Nodes;
 
 namespace AppControlCenter.StandIn;
@@ -29,7 +28,7 @@ public sealed class AddonPart(Outbox outbox)
     /// (kind "consumable" or "fixed"), none active and balance 0.</summary>
     public string CreateAccount(int appId, string appName, string email, params (string AddonKey, string Kind)[] addons)
     {
-        var account = new Account("acc_" + Convert.ToHexString(RandomNumberGenerator.GetBytes(12)).ToLowerInvariant(),
+        var account = new Account("acc_" + Json.NewToken(12),
             appId, appName, email);
         foreach (var (addonKey, kind) in addons)
             account.Addons[addonKey] = new Addon(addonKey, kind);

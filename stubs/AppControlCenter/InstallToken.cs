@@ -1,7 +1,5 @@
 // Stand-in for the backend server: see StandInServer.
 // Install tokens: each request gets a new random token, kept with the app and platform it was issued for.
-using System.Security.Cryptography;
-
 namespace AppControlCenter.StandIn;
 
 public sealed class InstallTokenPart
@@ -22,7 +20,7 @@ public sealed class InstallTokenPart
             var body = await Json.BodyAsync(request);
             if (string.IsNullOrWhiteSpace(body.Str("app")))
                 return Json.Error(400, "invalid_request");
-            string token = Convert.ToHexString(RandomNumberGenerator.GetBytes(32)).ToLowerInvariant();
+            string token = Json.NewToken(32);
             lock (_issued)
                 _issued.Add(new Issued(token, body.Str("app")!, body.Str("platform") ?? ""));
             return Results.Json(new { install_token = token });

@@ -1,4 +1,5 @@
 // Stand-in for the backend server: an in-memory replacement that does the work from what it is sent.
+using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
@@ -86,7 +87,7 @@ public sealed class StandInServer : IAsyncDisposable
     public async ValueTask DisposeAsync() => await App.DisposeAsync();
 }
 
-/// <summary>JSON helpers shared by the parts.</summary>
+/// <summary>JSON and token helpers shared by the parts.</summary>
 public static class Json
 {
     public static IResult Error(int status, string code, object? extra = null)
@@ -121,6 +122,9 @@ public static class Json
 
     public static bool Bool(this JsonObject body, string name) =>
         body[name] is JsonValue v && v.TryGetValue(out bool b) && b;
+
+    /// <summary>A new random token (tokens, keys, ids), as lower-case hex.</summary>
+    public static string NewToken(int bytes) => Convert.ToHexString(RandomNumberGenerator.GetBytes(bytes)).ToLowerInvariant();
 
     public static string Iso(DateTime utc) => utc.ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss'Z'");
 }

@@ -181,7 +181,7 @@ public sealed class StoragePart(Outbox outbox)
 
     private IResult NewSession(Owner owner)
     {
-        string token = Convert.ToHexString(RandomNumberGenerator.GetBytes(32)).ToLowerInvariant();
+        string token = Json.NewToken(32);
         var session = new Session(owner.Id, Now + TokenLifetime);
         _sessions[token] = session;
         return Results.Json(new { storage_token = token, expires_at = Json.Iso(session.ExpiresUtc) });

@@ -1,8 +1,6 @@
 // Stand-in for the backend server: see StandInServer.
 // Device sync: groups, devices with tokens, pairing sessions and a per-group message log. It relays
 // ciphertext and wrapped keys only; group keys never reach it.
-using System.Security.Cryptography;
-
 namespace AppControlCenter.StandIn;
 
 public sealed class SyncPart(Outbox outbox)
@@ -48,8 +46,6 @@ public sealed class SyncPart(Outbox outbox)
     public int RetainedMessages { get; set; } = 1000;
 
     private DateTime Now => outbox.Clock.GetUtcNow().UtcDateTime;
-
-    private static string NewToken() => Convert.ToHexString(RandomNumberGenerator.GetBytes(24)).ToLowerInvariant();
 
     public void Map(RouteGroupBuilder api)
     {
@@ -106,7 +102,7 @@ public sealed class SyncPart(Outbox outbox)
                 }
                 if ((created ?? Authenticate(request)) is not { } device) return InvalidToken();
                 bool verificationRequired = SetEmail(device.Group, body.Str("owner_email"));
-                var token = NewToken();
+                var token = Json.NewToken(24);
                 var session = new Session(device.Group, pubKey, Now + PairingLifetime);
                 _sessions[token] = session;
                 return Results.Json(new
@@ -265,7 +261,7 @@ public sealed class SyncPart(Outbox outbox)
 
     private Device NewDevice(string id, string? label, Group group)
     {
-        var device = new Device(NewToken(), id, label ?? "", group);
+        var device = new Device(Json.NewToken(24), id, label ?? "", group);
         _devices[device.Token] = device;
         return device;
     }
