@@ -69,11 +69,19 @@ public sealed class AddonTests : IDisposable
     }
 
     [Fact]
-    public async Task EnsureValid_HubUnreachable_GraceFor14DaysThenStale()
+    public async Task EnsureValid_HubUnreachableOrApiKeyRefused_KeepsAccount_GraceFor14DaysThenStale()
     {
         string key = NewAccount();
         StandIn.Server.Addons.Grant(key, "pro");
         Assert.True(await AddonService.ActivateAsync(key));
+
+        AppControlCenterConfiguration.ApiKey = "wrong-key";
+        try { Assert.Equal(AddonCheckState.OfflineGrace, await AddonService.RefreshAsync()); }
+        finally { AppControlCenterConfiguration.ApiKey = StandIn.ApiKey; }
+        Assert.Equal(key, _store.State!.AccountKey);
+        Assert.Equal(AddonCheckState.Valid, await AddonService.RefreshAsync());
+        Assert.True(AddonService.HasAddon("pro"));
+
         AddonService.StatusOverride = _ => throw new HttpRequestException("hub unreachable");
 
         _clock.Advance(TimeSpan.FromDays(14));

@@ -311,8 +311,9 @@ public static partial class AddonService
 
     /// <summary>
     /// The online half of the check, run inside _gate. A 401 gets one retry with a newly issued
-    /// install token; no answer (network failure or an empty body) falls back to the offline
-    /// grace; an accepted key is saved as Valid; a key the hub refuses clears the stored account.
+    /// install token; an accepted key is saved as Valid; only a 404 (the hub does not know the
+    /// account key) clears the stored account; any other failure falls back to the offline grace,
+    /// then stale.
     /// </summary>
     private static async Task<AddonCheckState> RefreshOnlineAsync(IAddonStore store, AddonAccountState state, DateTime nowUtc)
     {
@@ -332,7 +333,7 @@ public static partial class AddonService
                 result = await CallStatusAsync(state.AccountKey);
             }
         }
-        catch (AddonApiException ex) when (ex.StatusCode is { } status && (int)status >= 400 && (int)status < 500)
+        catch (AddonApiException ex) when (ex.StatusCode is { } status && status == System.Net.HttpStatusCode.NotFound)
         {
             Logger.Log($"[Addons] Hub refused the account key ({ex.ErrorCode ?? ((int)status).ToString()}) — clearing stored state.", LogLevel.Normal);
             await ClearQuietAsync(store);
