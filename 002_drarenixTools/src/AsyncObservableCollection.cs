@@ -8,7 +8,7 @@ namespace drarenix.Tools;
 
 /// <summary>
 /// Notifications raised on a thread whose SynchronizationContext differs from the constructing
-/// thread's are posted to the captured context.
+/// thread's are posted to the captured context; with none captured, they are raised at once.
 /// </summary>
 public class AsyncObservableCollection<T> : ObservableCollection<T>
 {
@@ -30,7 +30,7 @@ public class AsyncObservableCollection<T> : ObservableCollection<T>
     {
         // Posted notifications run later, so a handler may see the collection after further
         // changes.
-        if(SynchronizationContext.Current == _synchronizationContext)
+        if(_synchronizationContext == null || SynchronizationContext.Current == _synchronizationContext)
         {
             // Execute the CollectionChanged event on the current thread
             RaiseCollectionChanged(e);
@@ -50,7 +50,7 @@ public class AsyncObservableCollection<T> : ObservableCollection<T>
 
     protected override void OnPropertyChanged(PropertyChangedEventArgs e)
     {
-        if(SynchronizationContext.Current == _synchronizationContext)
+        if(_synchronizationContext == null || SynchronizationContext.Current == _synchronizationContext)
         {
             // Execute the PropertyChanged event on the current thread
             RaisePropertyChanged(e);

@@ -81,6 +81,8 @@ namespace drarenix.Tools
                 return string.Empty;
             }
 
+            // Stderr is read alongside stdout, so a child filling the stderr pipe never blocks.
+            Task<string>? stdErrorTask = addStdErrortooutput ? p.StandardError.ReadToEndAsync() : null;
            
             // The old file is deleted first because FileMode.CreateNew throws if it still exists.
             // That throw is caught and logged below, and nothing is written.
@@ -110,6 +112,8 @@ namespace drarenix.Tools
                 catch (Exception ex) 
                 { 
                     Logger.Logexception(prog + " " + options, ex); 
+                    // The rest of stdout is still drained, so the child never blocks on a full pipe.
+                    await p.StandardOutput.BaseStream.CopyToAsync(Stream.Null);
                 }
                 finally
                 {
@@ -127,9 +131,9 @@ namespace drarenix.Tools
 
 
             //check for stderrror, because it might be helpful to diagnose what happened
-            if (addStdErrortooutput && p.StandardError != null)
+            if (stdErrorTask != null)
             {
-                string stdoutput = await p.StandardError.ReadToEndAsync();
+                string stdoutput = await stdErrorTask;
                 if (!string.IsNullOrEmpty(stdoutput))
                 {
                     output += "~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~";

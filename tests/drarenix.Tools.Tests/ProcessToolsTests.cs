@@ -25,6 +25,12 @@ public class ProcessToolsTests
         {
             File.Delete(target);
         }
+
+        // A target file that can't be made still drains stdout, so a chatty child doesn't block.
+        string unwritable = Path.Combine(Path.GetTempPath(), $"drarenix-no-dir-{Guid.NewGuid():N}", "out.txt");
+        var (chatty, chattyOptions) = Shell("yes hello 2>/dev/null | head -c 200000");
+        Assert.Equal("", await ProcessTools.ExecuteExternalAsync(chatty, chattyOptions, true, unwritable).WaitAsync(TimeSpan.FromSeconds(20)));
+        Assert.False(File.Exists(unwritable));
     }
 
     [Fact]
@@ -34,6 +40,11 @@ public class ProcessToolsTests
         Assert.Equal("", await ProcessTools.ExecuteExternalAsync(prog, options, true));
         string output = await ProcessTools.ExecuteExternalAsync(prog, options, true, addStdErrortooutput: true);
         Assert.Equal("~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~oops", output.Trim());
+
+        // More stderr than a pipe holds, written before stdout closes.
+        var (loud, loudOptions) = Shell("yes oops 2>/dev/null | head -c 200000 1>&2; echo done");
+        string both = await ProcessTools.ExecuteExternalAsync(loud, loudOptions, true, addStdErrortooutput: true).WaitAsync(TimeSpan.FromSeconds(20));
+        Assert.Equal("done\n" + new string('~', 39) + string.Concat(Enumerable.Repeat("oops\n", 40000)), both);
     }
 
     [Fact]

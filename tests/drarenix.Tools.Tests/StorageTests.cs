@@ -187,16 +187,16 @@ public sealed class StorageTests : IDisposable
     }
 
     [Fact]
-    public async Task A_wrong_passphrase_on_resume_reads_nothing()
+    public async Task A_wrong_passphrase_on_resume_is_refused()
     {
         string ownerId = await RegisterVerifiedAsync();
         Assert.True(await StorageService.SaveDataAsync("save", [9]));
         StorageService.Lock();
 
-        // Resume does not ask the server, so it succeeds; the data written under the right key stays unreadable.
-        Assert.True(await StorageService.TryResumeAsync(ownerId, "wrong passphrase"));
-        Assert.Null(await StorageService.LoadDataAsync("save"));
-        Assert.Single(await StorageService.ListDataAsync());
+        Assert.False(await StorageService.TryResumeAsync(ownerId, "wrong passphrase"));
+        Assert.False(StorageService.IsUnlocked);
+        Assert.True(await StorageService.TryResumeAsync(ownerId, Passphrase));
+        Assert.Equal([9], await StorageService.LoadDataAsync("save"));
     }
 
     [Fact]
@@ -214,8 +214,13 @@ public sealed class StorageTests : IDisposable
         Assert.False(await StorageService.TryResumeAsync(ownerId, Passphrase));
         Assert.False(StorageService.IsUnlocked);
 
-        // Expired on the server only: the relogin with keys from a wrong passphrase is refused.
-        state.StorageTokenExpiresAt = expiresAt;
+        // Expired on the server only: a state stored without the auth key hash resumes unchecked, and
+        // the relogin with keys from a wrong passphrase is refused.
+        _store.States[ownerId] = new StorageOwnerState
+        {
+            OwnerId = ownerId, KdfSalt = state.KdfSalt, KdfIterations = state.KdfIterations,
+            StorageToken = token, StorageTokenExpiresAt = expiresAt,
+        };
         StandIn.Server.Storage.ExpireSessions(ownerId);
         Assert.True(await StorageService.TryResumeAsync(ownerId, "wrong passphrase"));
         Assert.False(await StorageService.SaveDataAsync("save", [1]));

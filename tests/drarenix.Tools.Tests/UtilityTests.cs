@@ -111,6 +111,18 @@ public class UtilityTests
 
             Assert.Equal([ui, ui], raisedOn);
             Assert.Equal([1, 2], items);
+
+            // Built where no context is current: changes made under one are raised at once, not lost.
+            AsyncObservableCollection<int> plain = null!;
+            var builder = new Thread(() => plain = new AsyncObservableCollection<int>());
+            builder.Start();
+            builder.Join();
+            var changed = new List<string?>();
+            plain.CollectionChanged += (_, _) => changed.Add("items");
+            ((INotifyPropertyChanged)plain).PropertyChanged += (_, e) => changed.Add(e.PropertyName);
+            plain.Add(3);
+            Assert.Equal(["Count", "Item[]", "items"], changed);
+            Assert.Empty(ui.Posted);
         }
         finally
         {

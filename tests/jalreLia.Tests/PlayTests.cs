@@ -183,5 +183,10 @@ public class PlayTests : GameTest
         Assert.Equal(afterFirst, Player.Board(grid));
         Assert.Equal("Score: 55", Player.Text(page, "myScoreText"));
         Assert.False(grid.IsUndoPossible);
+
+        // A new board leaves nothing of the old one to undo.
+        await Player.RemoveAsync(grid, 0, 2);
+        grid.Clear();
+        Assert.False(grid.IsUndoPossible);
     }
 }

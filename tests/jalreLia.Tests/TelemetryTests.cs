@@ -32,8 +32,9 @@ public class TelemetryTests : GameTest
         try
         {
             await PlayToTheEndAsync();
-            var newGame = await ArrivedAsync(before, "New game");
-            Assert.Equal(("10", "6"), (newGame.Properties["Size"], newGame.Properties["Colors"]));
+            // An earlier test's "New game" is sent in the background and may arrive after "before".
+            await Player.Until(() => Game.Server.Telemetry.Events.Skip(before)
+                .Any(e => e.Event == "New game" && (e.Properties["Size"], e.Properties["Colors"]) == ("10", "6")));
             // 1+2+...+100 and the bonus of 620 for the cleared board.
             Assert.Equal("620/5670", (await ArrivedAsync(before, "New Highscore")).Properties["Score"]);
 

@@ -16,6 +16,8 @@ public sealed class StorageOwnerState
     public required string OwnerId { get; init; }
     public required byte[] KdfSalt { get; init; }
     public required int KdfIterations { get; init; }
+    /// <summary>SHA-256 of the auth key, so a resume can tell a wrong passphrase without the server.</summary>
+    public byte[]? AuthKeyHash { get; init; }
     /// <summary>
     /// The token and its expiry can be set after construction, unlike the KDF values.
     /// </summary>

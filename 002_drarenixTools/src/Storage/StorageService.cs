@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Net;
+using System.Security.Cryptography;
 using System.Threading.Tasks;
 using drarenix.Tools.Sync;
 
@@ -226,9 +227,16 @@ public static class StorageService
             }
 
             // The keys are re-derived from the cached salt and iterations, and the server is not
-            // contacted. A wrong passphrase still returns true here. It only shows up later, when
-            // a decrypt or a relogin fails.
+            // contacted. A wrong passphrase is told by the stored auth key hash; a state stored
+            // without one still returns true, and the fault shows only when a decrypt or relogin fails.
             var (encryptionKey, authKey) = StorageCryptography.DeriveKeys(passphrase, cached.KdfSalt, cached.KdfIterations);
+            if (cached.AuthKeyHash is { } authKeyHash
+                && !CryptographicOperations.FixedTimeEquals(authKeyHash, SHA256.HashData(authKey)))
+            {
+                PmTelemetry.Track("pmtools.storage.resume_result",
+                    PmTelemetry.Props(("outcome", "invalid_credentials")), "warning");
+                return false;
+            }
 
             _ownerId = ownerId;
             _encryptionKey = encryptionKey;
@@ -578,6 +586,7 @@ public static class StorageService
             OwnerId = ownerId,
             KdfSalt = salt,
             KdfIterations = iterations,
+            AuthKeyHash = SHA256.HashData(authKey),
             StorageToken = login.StorageToken,
             StorageTokenExpiresAt = login.ExpiresAt
         }).ConfigureAwait(false);

@@ -61,8 +61,9 @@ namespace drarenix.jalreLia
 
             int number = Width * Height;
 
-            // Clean up existing bubbles and visuals.
+            // Clean up existing bubbles and visuals; the old board's last removal can't be undone.
             _myBubbles?.Clear();
+            _myLastRemovedBubbles.Clear();
             _grid.Children.Clear();
 
             // Create a new palette of cells assigned round-robin by color.
@@ -740,11 +741,11 @@ namespace drarenix.jalreLia
                                                  Action<ProgressInfo> progress = null,
                                                  int beamWidth = 5)
         {
-            // The search runs off the UI thread on a board snapshot, so later changes to the live
-            // board do not affect a search already running.
+            // The search runs off the UI thread on a board snapshot taken here on the calling thread,
+            // so later changes to the live board do not affect a search already running.
+            int[,] root = BuildBoardSnapshot();
             return Task.Run(() =>
             {
-                int[,] root = BuildBoardSnapshot();
                 var cache = new Dictionary<ulong, int>();
                 long nodesVisited = 0;
 

@@ -295,7 +295,7 @@ namespace drarenix.jalreLia
                     await Task.Delay(delayMilliseconds);
                     // Stops once the page is hidden, so the grid is not rebuilt and the
                     // leaderboard is not queried while another page is shown.
-                    if (!IsVisible)
+                    if (Shell.Current?.CurrentPage != this)
                         return;
 
                     await UpdateHighScoresAsync();
