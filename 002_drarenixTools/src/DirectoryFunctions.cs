@@ -94,10 +94,10 @@ public static class DirectoryFunctions
         // Create a new DirectoryInfo object.
         DirectoryInfo dir = new(path);
 
-        EnumerationOptions enseenums = CreateEnumerationOptions(false, false);
-        EnumerationOptions enseenumsrec = CreateEnumerationOptions(true, false);
+        EnumerationOptions topLevelOptions = CreateEnumerationOptions(false, false);
+        EnumerationOptions recursiveOptions = CreateEnumerationOptions(true, false);
 
-        return dir.EnumerateDirectories("*", enseenums).AsParallel().SelectMany(di => di.EnumerateFiles("*", enseenumsrec)).Count() + dir.EnumerateFiles("*", enseenums).Count();
+        return dir.EnumerateDirectories("*", topLevelOptions).AsParallel().SelectMany(di => di.EnumerateFiles("*", recursiveOptions)).Count() + dir.EnumerateFiles("*", topLevelOptions).Count();
     }
 
     /// <summary>

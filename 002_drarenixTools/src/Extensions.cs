@@ -83,9 +83,9 @@ public static class Extensions
             }
 
             var readTask = stream.ReadAsync(buffer, offset, count, token);
-            Task completedTask = Task.Delay(timeout);
+            Task timeoutTask = Task.Delay(timeout);
 
-            if(await Task.WhenAny(readTask, completedTask) == readTask)
+            if(await Task.WhenAny(readTask, timeoutTask) == readTask)
             {
                 return await readTask;
             }

@@ -133,11 +133,11 @@ namespace drarenix.Tools
             //check for stderrror, because it might be helpful to diagnose what happened
             if (stdErrorTask != null)
             {
-                string stdoutput = await stdErrorTask;
-                if (!string.IsNullOrEmpty(stdoutput))
+                string stdError = await stdErrorTask;
+                if (!string.IsNullOrEmpty(stdError))
                 {
                     output += "~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~";
-                    output += stdoutput;
+                    output += stdError;
                 }
             }
 

@@ -91,7 +91,7 @@ public sealed class LicenseStatusTextProvider
     /// to the same entry. A null key throws ArgumentNullException from the dictionary lookup.
     /// </summary>
     public string this[string key] =>
-        Overrides.TryGetValue(key, out var override_) ? override_ :
+        Overrides.TryGetValue(key, out var overrideText) ? overrideText :
         _defaults.TryGetValue(key, out var value) ? value : key;
 
     /// <summary>

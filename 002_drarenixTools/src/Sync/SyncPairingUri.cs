@@ -25,11 +25,11 @@ public static class SyncPairingUri
     {
         // The base URL is base64url-encoded so its ':' '/' '?' '&' characters cannot break the
         // query string.
-        var hostBytes = SyncCryptography.ToBase64Url(Encoding.UTF8.GetBytes(baseUrl));
-        var pkBytes = SyncCryptography.ToBase64Url(initiatorPublicKeySpki);
+        var hostEncoded = SyncCryptography.ToBase64Url(Encoding.UTF8.GetBytes(baseUrl));
+        var pkEncoded = SyncCryptography.ToBase64Url(initiatorPublicKeySpki);
 
         // The session token is inserted as-is, so it must not contain '&' or '='.
-        return $"{Scheme}?app={appId}&host={hostBytes}&s={sessionToken}&pk={pkBytes}";
+        return $"{Scheme}?app={appId}&host={hostEncoded}&s={sessionToken}&pk={pkEncoded}";
     }
 
     /// <summary>
