@@ -12,10 +12,7 @@ public sealed class AppControlCenterClient
     /// </summary>
     private static readonly Lazy<AppControlCenterClient> LazyInstance = new(() =>
     {
-        string baseUrl = AppControlCenterConfiguration.BaseUrl;
-        string apiKey = AppControlCenterConfiguration.ApiKey;
-        int appId = AppControlCenterConfiguration.AppId;
-        return new AppControlCenterClient(baseUrl, apiKey, appId);
+        return new AppControlCenterClient(AppControlCenterConfiguration.BaseUrl, AppControlCenterConfiguration.ApiKey, AppControlCenterConfiguration.AppId);
     });
 
     public static AppControlCenterClient Instance => LazyInstance.Value;

@@ -97,7 +97,7 @@ public static class AppControlCenterService
         {
             ChangelogItem changelog = await AppControlCenterClient.Instance.GetChangelogAsync(CurrentVersion);
             // A null changelog or an empty Versions array counts as up to date.
-            if(changelog?.Versions is { Length: > 0 } versions)
+            if(changelog?.Versions is { Length: > 0 })
             {
                 PmTelemetry.Track("norraria.acc.update_check_result", PmTelemetry.Props(
                     ("outcome", "available"), ("version_count", changelog.Versions.Length.ToString())), "info");
