@@ -228,7 +228,7 @@ public partial class SettingsPage : ContentPage
 			return;
 		}
 
-		// Sanitized again because the prompt result on line 190 has not passed through
+		// Sanitized again because the prompt result above has not passed through
 		// SanitizePlayerName yet.
 		playerName = Settings.SanitizePlayerName(playerName);
 		if (!Settings.IsValidPlayerName(playerName))
