@@ -2,7 +2,7 @@ using System.Text.Json.Nodes;
 
 namespace drarenix.Tools.Tests;
 
-/// <summary>L3: update check, notifications, app info and message of the day from the stand-in's appdata.json.</summary>
+/// <summary>Update check, notifications, app info and message of the day from the stand-in's appdata.json.</summary>
 public class AppInfoTests
 {
     [Fact]

@@ -1,6 +1,6 @@
 namespace drarenix.Tools.Tests;
 
-/// <summary>L1: configuration, app-start and shutdown, install token.</summary>
+/// <summary>Configuration, app-start and shutdown, install token.</summary>
 public class ConfigurationTests
 {
     private static int AppStarts() => StandIn.Server.Telemetry.Events
@@ -58,8 +58,8 @@ public class ConfigurationTests
         Assert.False(string.IsNullOrEmpty(fresh));
         Assert.NotEqual(old, fresh);
         Assert.Equal(fresh, StandIn.TokenStore.Token);
-        Assert.True(await AppControlCenterService.TrackEventAsync("L1 after new token"));
-        Assert.Equal(fresh, server.Telemetry.Events.Last(e => e.Event == "L1 after new token").InstallToken);
+        Assert.True(await AppControlCenterService.TrackEventAsync("After new token"));
+        Assert.Equal(fresh, server.Telemetry.Events.Last(e => e.Event == "After new token").InstallToken);
 
         // A token kept in the store is used as it is, without asking the server.
         InstallTokenProvider.Invalidate();

@@ -3,7 +3,7 @@ using System.Net.Sockets;
 
 namespace drarenix.Tools.Tests;
 
-/// <summary>L4: scores, ranking and player names through LeaderboardClient.</summary>
+/// <summary>Scores, ranking and player names through LeaderboardClient.</summary>
 public class LeaderboardTests
 {
     private static LeaderboardClient Client() => new(StandIn.Server.BaseUrl, StandIn.ApiKey);

@@ -2,7 +2,7 @@ using drarenix.Tools.Licensing;
 
 namespace drarenix.Tools.Tests;
 
-/// <summary>The portable licence jobs (L6) against the licence stand-in, which always refuses.</summary>
+/// <summary>The portable licence jobs against the licence stand-in, which always refuses.</summary>
 public sealed class LicensePortableTests
 {
     // The service loads its state once per process, so every test shares this caller's store.

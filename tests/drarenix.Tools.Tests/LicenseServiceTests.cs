@@ -3,7 +3,7 @@ using drarenix.Tools.Licensing;
 
 namespace drarenix.Tools.Tests;
 
-/// <summary>The seat licence jobs (L5) against the licence stand-in, which always refuses, and the offline rules.</summary>
+/// <summary>The seat licence jobs against the licence stand-in, which always refuses, and the offline rules.</summary>
 public sealed class LicenseServiceTests : IDisposable
 {
     private readonly MemoryLicenseStore _store = new();

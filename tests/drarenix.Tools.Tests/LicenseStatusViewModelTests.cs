@@ -2,7 +2,7 @@ using drarenix.Tools.Licensing;
 
 namespace drarenix.Tools.Tests;
 
-/// <summary>The licence screen model (L7) over the services, against the licence stand-in, which always refuses.</summary>
+/// <summary>The licence screen model over the services, against the licence stand-in, which always refuses.</summary>
 public sealed class LicenseStatusViewModelTests : IDisposable
 {
     private readonly MemoryLicenseStore _store = new();

@@ -3,7 +3,7 @@ using drarenix.Tools.BackendUi;
 
 namespace drarenix.Tools.Tests;
 
-/// <summary>L2: events and exceptions through Monitoring and AppControlCenterService.</summary>
+/// <summary>Events and exceptions through Monitoring and AppControlCenterService.</summary>
 public class TelemetryTests
 {
     /// <summary>Waits for a fire-and-forget send: the first arrival named so after index from.</summary>
@@ -27,22 +27,22 @@ public class TelemetryTests
         Monitoring.AdditionalTagsProvider = () => new Dictionary<string, string> { ["board"] = "10x4" };
         try
         {
-            Assert.True(Monitoring.SendAppEvent("L2 dict", new Dictionary<string, string> { ["a"] = "1" }));
-            Assert.True(Monitoring.SendAppEvent("L2 params", "first"));
+            Assert.True(Monitoring.SendAppEvent("Telemetry dict", new Dictionary<string, string> { ["a"] = "1" }));
+            Assert.True(Monitoring.SendAppEvent("Telemetry params", "first"));
             Monitoring.SendAppException(new InvalidOperationException("boom"), "while testing");
             Monitoring.TrackFeatureUsed("Export");
             Monitoring.TrackWindow("Settings");
             Assert.True(Monitoring.SendBenchmarkMetrics("cpu", "grid", 10, 2, 8, false, 1.5, 0.25, 1, 2, 60, 0, 0, 0, 0, 0, 0, 0, 0.5, "1.0.0", 7));
-            AppControlCenterService.TrackEvent("L2 service", new Dictionary<string, string> { ["b"] = "2" }, "warn");
+            AppControlCenterService.TrackEvent("Telemetry service", new Dictionary<string, string> { ["b"] = "2" }, "warn");
             AppControlCenterService.TrackException(new ArgumentException("bad"), "direct", new Dictionary<string, string> { ["c"] = "3" });
 
-            var dict = await ArrivedAsync(from, "L2 dict");
+            var dict = await ArrivedAsync(from, "Telemetry dict");
             Assert.Equal((StandIn.EventAppName, "info", AppControlCenterService.SessionId), (dict.App, dict.Level, dict.SessionId));
             Assert.Equal("1", dict.Properties["a"]);
             Assert.Equal(("10x4", "user-7", Environment.Is64BitProcess.ToString()),
                 (dict.Properties["board"], dict.Properties["user_id"], dict.Properties["Is64Bit"]));
 
-            var p = await ArrivedAsync(from, "L2 params");
+            var p = await ArrivedAsync(from, "Telemetry params");
             Assert.Equal("first", p.Properties["eventp1"]);
             Assert.False(p.Properties.ContainsKey("eventp2"));
 
@@ -56,7 +56,7 @@ public class TelemetryTests
             Assert.Equal(("1.5", "0.5", "False", "7"), (benchmark.Properties["SpeedFactor"], benchmark.Properties["Theta"],
                 benchmark.Properties["IsGalaxyMode"], benchmark.Properties["SimScore"]));
 
-            var service = await ArrivedAsync(from, "L2 service");
+            var service = await ArrivedAsync(from, "Telemetry service");
             Assert.Equal(("warn", "2"), (service.Level, service.Properties["b"]));
             var direct = await ArrivedAsync(from, typeof(ArgumentException).FullName);
             Assert.Equal(("bad", "direct", "3"), (direct.Message, direct.Properties["Info"], direct.Properties["c"]));
@@ -77,9 +77,9 @@ public class TelemetryTests
             Monitoring.ConsentProvider = refused;
             try
             {
-                Assert.False(Monitoring.SendAppEvent("L2 refused"));
+                Assert.False(Monitoring.SendAppEvent("Telemetry refused"));
                 Monitoring.SendAppException(new TimeoutException("refused"));
-                Assert.False(await AppControlCenterService.TrackEventAsync("L2 refused"));
+                Assert.False(await AppControlCenterService.TrackEventAsync("Telemetry refused"));
                 Assert.False(await AppControlCenterService.TrackExceptionAsync(new TimeoutException("refused"), null));
             }
             finally
@@ -88,9 +88,9 @@ public class TelemetryTests
             }
         }
 
-        Assert.True(await AppControlCenterService.TrackEventAsync("L2 consent back"));
+        Assert.True(await AppControlCenterService.TrackEventAsync("Telemetry consent back"));
         await Task.Delay(200);
-        Assert.DoesNotContain(StandIn.Server.Telemetry.Events.Skip(from), e => e.Event is "L2 refused" || e.Message == "refused");
+        Assert.DoesNotContain(StandIn.Server.Telemetry.Events.Skip(from), e => e.Event is "Telemetry refused" || e.Message == "refused");
     }
 
     [Fact]
@@ -101,11 +101,11 @@ public class TelemetryTests
         AppControlCenterService.Transmitted += handler;
         try
         {
-            Assert.True(await AppControlCenterService.TrackEventAsync("L2 sent", new Dictionary<string, string> { ["k"] = "v" }));
+            Assert.True(await AppControlCenterService.TrackEventAsync("Telemetry sent", new Dictionary<string, string> { ["k"] = "v" }));
             StandIn.Server.Down = true;
             try
             {
-                Assert.False(await AppControlCenterService.TrackEventAsync("L2 lost"));
+                Assert.False(await AppControlCenterService.TrackEventAsync("Telemetry lost"));
                 Assert.False(await AppControlCenterService.TrackExceptionAsync(new FormatException("lost"), null));
             }
             finally
@@ -121,8 +121,8 @@ public class TelemetryTests
         TelemetryTransmission sent, lost, lostException;
         lock (seen)
         {
-            sent = seen.Single(t => t.EventName == "L2 sent");
-            lost = seen.Single(t => t.EventName == "L2 lost");
+            sent = seen.Single(t => t.EventName == "Telemetry sent");
+            lost = seen.Single(t => t.EventName == "Telemetry lost");
             lostException = seen.Single(t => t.EventName == nameof(FormatException));
         }
         Assert.True(sent.Success);
